@@ -1,0 +1,28 @@
+using System;
+using System.Windows.Forms;
+
+namespace EmbeddedBrowserHost
+{
+    static class Program
+    {
+        /// <summary>
+        /// The main entry point for the application.
+        /// </summary>
+        [STAThread]
+        static void Main()
+        {
+            // Any startup or run-time exception that reaches here ends the process without a
+            // message.
+            try
+            {
+                Application.EnableVisualStyles();
+                Application.SetCompatibleTextRenderingDefault(false);
+                // Both branches start the same form, so the command line does not change startup.
+                if (Environment.CommandLine != null & Environment.CommandLine.ToLower().Contains("cefsharp")) Application.Run(new CEFBrowserHostFrm()); else Application.Run(new CEFBrowserHostFrm());
+            }
+            catch
+            {
+            }
+        }
+    }
+}
