@@ -228,6 +228,7 @@ namespace EmbeddedBrowserHost
 
                 checkHeartbeatTimer = new System.Timers.Timer(CHECK_HEARTBEAT_INTERVAL);
                 checkHeartbeatTimer.Elapsed += this.OnHeartbeatCheck;
+                checkHeartbeatTimer.SynchronizingObject = this; //the check closes the form, so it runs on the form's thread
                 checkHeartbeatTimer.AutoReset = true;
                 checkHeartbeatTimer.Enabled = true;
 
