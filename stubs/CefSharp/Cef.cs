@@ -11,11 +11,11 @@ namespace CefSharp
 
     public static class Cef
     {
-        public static WinForms.CefSettings Settings { get; private set; }
+        private static WinForms.CefSettings initializedWith;
 
         public static bool Initialize(WinForms.CefSettings settings)
         {
-            Settings = settings;
+            initializedWith = settings;
             return true;
         }
     }

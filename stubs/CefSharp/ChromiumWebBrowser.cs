@@ -92,7 +92,7 @@ namespace CefSharp.WinForms
             if (response.Item2 != null && response.Item2.StartsWith("attachment", StringComparison.OrdinalIgnoreCase) && DownloadHandler != null)
             {
                 string name = new ContentDisposition(response.Item2).FileName ?? Path.GetFileName(new Uri(address).LocalPath);
-                DownloadHandler.OnBeforeDownload(this, this, new DownloadItem { Url = address, SuggestedFileName = name }, new DownloadCallback(response.Item1));
+                DownloadHandler.OnBeforeDownload(this, this, new DownloadItem { SuggestedFileName = name }, new DownloadCallback(response.Item1));
             }
             SetLoading(false);
         }

@@ -52,7 +52,6 @@ namespace CefSharp
 
     public class DownloadItem
     {
-        public string Url { get; set; }
         public string SuggestedFileName { get; set; }
     }
 
