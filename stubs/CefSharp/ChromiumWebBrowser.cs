@@ -215,12 +215,19 @@ namespace CefSharp.WinForms
                 KeyboardHandler.OnKeyEvent(this, this, type, windowsKeyCode, nativeKeyCode, modifiers, index >= 3);
         }
 
+        /// <summary>A click in the page gives the browser the keyboard, as in Chromium.</summary>
+        protected override void OnMouseDown(MouseEventArgs e)
+        {
+            base.OnMouseDown(e);
+            Focus();
+        }
+
         protected override void OnMouseUp(MouseEventArgs e)
         {
             base.OnMouseUp(e);
             if (e.Button != MouseButtons.Right || MenuHandler == null)
                 return;
-            var parameters = new MenuParams();
+            var parameters = new MenuParams { SourceUrl = url };
             var model = new MenuModel();
             MenuHandler.OnBeforeContextMenu(this, this, this, parameters, model);
             if (MenuHandler.RunContextMenu(this, this, this, parameters, model, null))
@@ -258,11 +265,11 @@ namespace CefSharp.WinForms
             }
         }
 
-        /// <summary>With no page layout, a click is never on an image.</summary>
+        /// <summary>With no page layout, a click is on an image only where the address is a picture, shown alone.</summary>
         private class MenuParams : IContextMenuParams
         {
-            public bool HasImageContents { get { return false; } }
-            public string SourceUrl { get { return ""; } }
+            public bool HasImageContents { get { return SourceUrl.StartsWith("data:image/"); } }
+            public string SourceUrl { get; set; }
         }
 
         private class DownloadCallback : IBeforeDownloadCallback
