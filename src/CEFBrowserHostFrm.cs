@@ -76,6 +76,7 @@ namespace EmbeddedBrowserHost
                 cds.dwData = (IntPtr)1;
 
                 Win32.SendMessage(parentHandle, Win32.WM_COPYDATA, this.Handle, ref cds);
+                Win32.LocalFree(cds.lpData);
                 return true;
             }
             catch(Exception ex)
@@ -309,8 +310,8 @@ namespace EmbeddedBrowserHost
                     bytesToSend.Length,
                     ref bytesWritten);
 
-                //Check to see if only part of the bytes were written
-                if (written && bytesWritten != bytesToSend.Length)
+                //Check to see if the write failed or only part of the bytes were written
+                if (!written || bytesWritten != bytesToSend.Length)
                 {
                     MessageBox.Show("Something went wrong sending the data to the client.",
                         "Error",
@@ -373,7 +374,7 @@ namespace EmbeddedBrowserHost
                 if (!e.Browser.IsLoading && !e.Browser.MainFrame.Url.Equals("about:blank"))
                 {
 
-                    toolStripStatusLabel1.Text = "";
+                    this.BeginInvoke(new Action(() => toolStripStatusLabel1.Text = ""));
 
                     //setting up the browser zoom level after the page has loaded
                     ChromiumWebBrowser browserRef = (ChromiumWebBrowser)sender;
@@ -382,7 +383,7 @@ namespace EmbeddedBrowserHost
                 }
                 else if (e.Browser.IsLoading)
                 {
-                    toolStripStatusLabel1.Text = "Page loading";
+                    this.BeginInvoke(new Action(() => toolStripStatusLabel1.Text = "Page loading"));
                 }
             }
             catch
@@ -641,12 +642,20 @@ namespace EmbeddedBrowserHost
         //need to be careful about
         public async void PDF_Print(string fileName)
         {
-            var x = new PdfPrintSettings();
-            x.HeaderFooterEnabled = true;
-            var pdfTask = _webBrowser.PrintToPdfAsync(fileName, x);
+            try
+            {
+                var x = new PdfPrintSettings();
+                x.HeaderFooterEnabled = true;
+                var pdfTask = _webBrowser.PrintToPdfAsync(fileName, x);
 
-            bool r = await pdfTask;
-            Process.Start(fileName);
+                bool r = await pdfTask;
+                if (r)
+                    Process.Start(fileName);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Embedded browser exception in PDF_Print: " + ex.Message);
+            }
         }
         #endregion Events
 
@@ -720,7 +729,6 @@ namespace EmbeddedBrowserHost
                 fileList.Add(Path.Combine(this.CurrentDirectory, new AssemblyName(args.Name).Name + ".dll"));
                 //the production installer just puts it in the same place as connexion, not great, but I just failsafe in case I forget to update
                 fileList.Add(Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFilesX86), @"Connexion\XDispatch\CEF\", new AssemblyName(args.Name).Name + ".dll"));
-                fileList.Add(Path.Combine(@"C:\SYRADEX\Important_Extras\CEF_DLLs\", new AssemblyName(args.Name).Name + ".dll"));
                 foreach (var filename in fileList)
                 {
                     if (File.Exists(filename))

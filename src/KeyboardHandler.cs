@@ -92,6 +92,9 @@ namespace EmbeddedBrowserHost
         {
             // The numbers are Windows virtual-key codes: 80 P, 72 H, 83 S, 79 O, 85 U, 76 L, 187
             // '=/+' and 189 '-'. They must match the shortcuts shown in the context menu labels.
+            // A shortcut runs once a press, on its key down; its key up and char events only reach the page.
+            if (type != KeyType.RawKeyDown)
+                return false;
             if (modifiers.HasFlag(CefEventFlags.ControlDown) && windowsKeyCode == 80)
             {
                 myParent.ProcessHostedRequest("print");
@@ -239,18 +242,21 @@ namespace EmbeddedBrowserHost
                 {
                     // Only JPEG data URLs are copied. The payload after the first comma is base64
                     // decoded and written to a uniquely named temp file, which is then loaded into
-                    // the clipboard.
+                    // the clipboard and deleted.
                     if (parameters.SourceUrl.StartsWith("data:image/jpeg;base64,"))
                     {
                         var base64 = Convert.FromBase64String(parameters.SourceUrl.Substring(parameters.SourceUrl.IndexOf(',') + 1));
                         var tempPath = System.IO.Path.GetTempPath() + "CopyImage_" + Guid.NewGuid().ToString() + ".jpg";
                         System.IO.File.WriteAllBytes(tempPath, base64);
-                        Clipboard.SetImage(System.Drawing.Image.FromFile(tempPath));
+                        using (var image = System.Drawing.Image.FromFile(tempPath))
+                            Clipboard.SetImage(new System.Drawing.Bitmap(image));
+                        System.IO.File.Delete(tempPath);
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                MessageBox.Show("Embedded browser exception in OnContextMenuCommand: " + ex.Message);
             }
 
             // Returning false lets CEF handle the built-in commands.

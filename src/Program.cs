@@ -11,8 +11,8 @@ namespace EmbeddedBrowserHost
         [STAThread]
         static void Main()
         {
-            // Any startup or run-time exception that reaches here ends the process without a
-            // message.
+            // Any startup or run-time exception that reaches here is shown before the process
+            // ends.
             try
             {
                 Application.EnableVisualStyles();
@@ -20,8 +20,9 @@ namespace EmbeddedBrowserHost
                 // Both branches start the same form, so the command line does not change startup.
                 if (Environment.CommandLine != null & Environment.CommandLine.ToLower().Contains("cefsharp")) Application.Run(new CEFBrowserHostFrm()); else Application.Run(new CEFBrowserHostFrm());
             }
-            catch
+            catch (Exception ex)
             {
+                MessageBox.Show("Embedded browser exception in Main: " + ex.Message);
             }
         }
     }

@@ -21,6 +21,9 @@ namespace EmbeddedBrowserShared
         [DllImport("kernel32.dll")]
         public static extern IntPtr LocalAlloc(int flag, int size);
 
+        [DllImport("kernel32.dll")]
+        public static extern IntPtr LocalFree(IntPtr hMem);
+
         [DllImport("user32.dll")]
         public static extern int SendMessage(IntPtr hWnd, int Msg, IntPtr wParam, ref CopyDataStruct lParam);
     }

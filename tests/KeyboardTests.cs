@@ -9,10 +9,11 @@ namespace EmbeddedBrowserHost.Tests
 {
     public class KeyboardTests : HostedTest
     {
-        /// <summary>Gives the browser's keyboard handler a key down with Ctrl held, as Chromium does.</summary>
+        /// <summary>Gives the browser's keyboard handler a key down and a key up with Ctrl held, as Chromium does.</summary>
         private void CtrlKey(int windowsKeyCode)
         {
-            Run(() => browser.KeyboardHandler.OnKeyEvent(browser, browser, KeyType.RawKeyDown, windowsKeyCode, 0, CefEventFlags.ControlDown, false));
+            foreach (var type in new[] { KeyType.RawKeyDown, KeyType.KeyUp })
+                Run(() => browser.KeyboardHandler.OnKeyEvent(browser, browser, type, windowsKeyCode, 0, CefEventFlags.ControlDown, false));
         }
 
         [Fact]

@@ -81,7 +81,9 @@ namespace EmbeddedBrowserHost.Tests
                 File.Delete(html);
                 var before = Directory.GetFiles(Path.GetTempPath(), "download_print_*.pdf");
                 Thread.Sleep(1000);
-                Send("saveAndLoadPdf").Wait();
+                var open = Send("saveAndLoadPdf");
+                Assert.StartsWith("Embedded browser exception in PDF_Print", Answer("OK")); // Mono here opens no file
+                open.Wait();
                 Send("saveAndLoadPdf").Wait();
                 string opened = Directory.GetFiles(Path.GetTempPath(), "download_print_*.pdf").Except(before).Single();
                 Assert.Contains(server.Url, File.ReadAllText(opened));
