@@ -90,40 +90,39 @@ namespace EmbeddedBrowserHost
 
         public bool OnKeyEvent(IWebBrowser browserControl, IBrowser browser, KeyType type, int windowsKeyCode, int nativeKeyCode, CefEventFlags modifiers, bool isSystemKey)
         {
-            // The numbers are Windows virtual-key codes: 80 P, 72 H, 83 S, 79 O, 85 U, 76 L, 187
-            // '=/+' and 189 '-'. They must match the shortcuts shown in the context menu labels.
+            // The keys must match the shortcuts shown in the context menu labels.
             // A shortcut runs once a press, on its key down; its key up and char events only reach the page.
             if (type != KeyType.RawKeyDown)
                 return false;
-            if (modifiers.HasFlag(CefEventFlags.ControlDown) && windowsKeyCode == 80)
+            if (modifiers.HasFlag(CefEventFlags.ControlDown) && windowsKeyCode == (int)Keys.P)
             {
                 myParent.ProcessHostedRequest("print");
             }
-            else if (modifiers.HasFlag(CefEventFlags.ControlDown) && windowsKeyCode == 72)
+            else if (modifiers.HasFlag(CefEventFlags.ControlDown) && windowsKeyCode == (int)Keys.H)
             {
                 myParent.ProcessHostedRequest("saveAsHtml");
             }
-            else if (modifiers.HasFlag(CefEventFlags.ControlDown) && windowsKeyCode == 83)
+            else if (modifiers.HasFlag(CefEventFlags.ControlDown) && windowsKeyCode == (int)Keys.S)
             {
                 myParent.ProcessHostedRequest("saveAsPdf");
             }
-            else if (modifiers.HasFlag(CefEventFlags.ControlDown) && windowsKeyCode == 79)
+            else if (modifiers.HasFlag(CefEventFlags.ControlDown) && windowsKeyCode == (int)Keys.O)
             {
                 myParent.ProcessHostedRequest("saveAndLoadPdf");
             }
-            else if (modifiers.HasFlag(CefEventFlags.ControlDown) && windowsKeyCode == 85)
+            else if (modifiers.HasFlag(CefEventFlags.ControlDown) && windowsKeyCode == (int)Keys.U)
             {
                 myParent.ProcessHostedRequest("copyUrl");
             }
-            else if (modifiers.HasFlag(CefEventFlags.ControlDown) && windowsKeyCode == 76)
+            else if (modifiers.HasFlag(CefEventFlags.ControlDown) && windowsKeyCode == (int)Keys.L)
             {
                 myParent.ProcessHostedRequest("sendToLocal");
             }
-            else if (modifiers.HasFlag(CefEventFlags.ControlDown) && windowsKeyCode == 187)
+            else if (modifiers.HasFlag(CefEventFlags.ControlDown) && windowsKeyCode == (int)Keys.Oemplus)
             {
                 myParent.ProcessHostedRequest("zoomIn");
             }
-            else if (modifiers.HasFlag(CefEventFlags.ControlDown) && windowsKeyCode == 189)
+            else if (modifiers.HasFlag(CefEventFlags.ControlDown) && windowsKeyCode == (int)Keys.OemMinus)
             {
                 myParent.ProcessHostedRequest("zoomOut");
             }
