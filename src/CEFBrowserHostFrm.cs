@@ -519,7 +519,7 @@ namespace EmbeddedBrowserHost
                                 var x = new PdfPrintSettings();
                                 x.HeaderFooterEnabled = true;
                                 var pdfTask = _webBrowser.PrintToPdfAsync(savefile.FileName, x);
-                                var task = await pdfTask;
+                                await pdfTask;
                             }
                         }
                     }

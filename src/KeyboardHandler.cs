@@ -162,8 +162,8 @@ namespace EmbeddedBrowserHost
 
             // ViewSource and Reload are built-in commands, and CEF runs them itself because the
             // handler below returns false.
-            model.AddItem((CefMenuCommand)CefMenuCommand.ViewSource, "View page source");
-            model.AddItem((CefMenuCommand)CefMenuCommand.Reload, "Reload (Ctrl-R)");
+            model.AddItem(CefMenuCommand.ViewSource, "View page source");
+            model.AddItem(CefMenuCommand.Reload, "Reload (Ctrl-R)");
 
             model.AddItem((CefMenuCommand)PrintToPdf, "Save to PDF (Ctrl-S)");
             model.AddItem((CefMenuCommand)LoadPdf, "Save + Open PDF (Print/View) (Ctrl-O)");
