@@ -17,8 +17,7 @@ namespace EmbeddedBrowserHost
             {
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
-                // Both branches start the same form, so the command line does not change startup.
-                if (Environment.CommandLine != null & Environment.CommandLine.ToLower().Contains("cefsharp")) Application.Run(new CEFBrowserHostFrm()); else Application.Run(new CEFBrowserHostFrm());
+                Application.Run(new CEFBrowserHostFrm());
             }
             catch (Exception ex)
             {

@@ -11,7 +11,7 @@ namespace EmbeddedBrowserHost
             // Matches user names ending in a hyphen and four digits, such as "name-1234".
             Regex reUieUser = new Regex(@"\-\d{4}$");
             // Both conditions are required: a terminal server session and a matching name.
-            return SystemInformation.TerminalServerSession & reUieUser.Match(Environment.UserName).Success;
+            return SystemInformation.TerminalServerSession && reUieUser.Match(Environment.UserName).Success;
         }
     }
 }
